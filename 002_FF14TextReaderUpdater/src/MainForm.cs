@@ -75,6 +75,12 @@ namespace FF14TextReaderUpdater
         // 表示後
         private void MainForm_Shown(object sender, EventArgs e)
         {
+            if ("".Equals(this.versionFilePath))
+            {
+                // 引数が不正な場合は終了済み（Monoではロード時の終了後も表示後イベントが来る）
+                return;
+            }
+
             this.updateThread = new Thread(Run);
             this.updateThread.Start();
         }
@@ -139,7 +145,7 @@ namespace FF14TextReaderUpdater
             {
                 foreach (UpdateFileInfo ufi in applyFileInfoList)
                 {
-                    string tmpFilePath = extractDir + "\\" + ufi.FilePath;
+                    string tmpFilePath = Path.Combine(extractDir, ufi.FilePath);
                     string toFilePath = ufi.FilePath;
 
                     File.Copy(tmpFilePath, toFilePath, true);
@@ -161,7 +167,7 @@ namespace FF14TextReaderUpdater
             {
                 foreach (UpdateFileInfo ufi in newFileInfoList)
                 {
-                    string tmpFilePath = extractDir + "\\" + ufi.FilePath;
+                    string tmpFilePath = Path.Combine(extractDir, ufi.FilePath);
                     string toFilePath = ufi.FilePath;
 
                     // パスが作業ディレクトリ・適用先ディレクトリの内側にあること
@@ -220,7 +226,7 @@ namespace FF14TextReaderUpdater
 
         private static bool IsInsideDirectory(string baseDir, string path)
         {
-            string basePath = Path.GetFullPath(baseDir).TrimEnd('\\') + "\\";
+            string basePath = Path.GetFullPath(baseDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             string fullPath = Path.GetFullPath(path);
             return fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
         }
@@ -274,7 +280,7 @@ namespace FF14TextReaderUpdater
         {
             try
             {
-                this.fileArchive = this.dirTmpUpdate + "\\download.zip";
+                this.fileArchive = Path.Combine(this.dirTmpUpdate, "download.zip");
 
                 using (FileStream fs = new System.IO.FileStream(
                     this.fileArchive, System.IO.FileMode.Create, System.IO.FileAccess.Write))
@@ -330,7 +336,7 @@ namespace FF14TextReaderUpdater
                 this.dirTmpUpdate = "";
                 for (int i = 0; i < 100; i++)
                 {
-                    this.dirTmpUpdate = "tmp\\" + DateTime.Now.Ticks;
+                    this.dirTmpUpdate = Path.Combine("tmp", DateTime.Now.Ticks.ToString());
 
                     if (Directory.Exists(this.dirTmpUpdate))
                     {
@@ -387,7 +393,7 @@ namespace FF14TextReaderUpdater
                         {
                             this.newFileInfoList.Add(new UpdateFileInfo()
                             {
-                                FilePath = tmp[0].Replace("/", @"\"),
+                                FilePath = tmp[0].Replace('/', Path.DirectorySeparatorChar),
                                 Type = tmp[1],
                                 Hash = tmp[2]
                             });
@@ -422,6 +428,11 @@ namespace FF14TextReaderUpdater
         /// <param name="msg"></param>
         private void ShowMessage(string msg)
         {
+            if (Thread.CurrentThread.ThreadState.HasFlag(ThreadState.AbortRequested))
+            {
+                // キャンセルで中断した場合は失敗を表示しない
+                return;
+            }
             MessageBox.Show(msg, "確認", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
         }
 

@@ -234,6 +234,23 @@ namespace FF14MovieRecorder2.Data
         public string GetHotKeyViewString()
         {
             List<string> l1 = new List<string>();
+            if (this.Ctrl)
+            {
+                l1.Add("Ctrl");
+            }
+            if (this.Shift)
+            {
+                l1.Add("Shift");
+            }
+            if (this.Alt)
+            {
+                l1.Add("Alt");
+            }
+            // KeyCode 0 means no key assigned, so it adds no key text.
+            if (0 != this.KeyCode)
+            {
+                l1.Add(VaildKeyMap[(System.Windows.Forms.Keys)this.KeyCode]);
+            }
             return String.Join(" + ", l1.ToArray());
         }
 

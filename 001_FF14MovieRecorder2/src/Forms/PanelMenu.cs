@@ -125,9 +125,8 @@ namespace FF14MovieRecorder2.Forms
             rect.X = this.menuPadding.Left;
             rect.Y = this.menuPadding.Top;
             rect.Width = this.MenuWidth;
-            // Height uses the panel's Bottom, a parent coordinate, so items reach lower than the
-            // client area unless the panel sits at Top 0.
-            rect.Height = this.panel.Bottom - this.menuPadding.Bottom;
+            // Height uses the panel's own Height, as drawing is in its client coordinates.
+            rect.Height = this.panel.Height - this.menuPadding.Bottom;
 
             for (int i = 0; i < this.tabCtrl.TabCount; i++)
             {
@@ -232,7 +231,7 @@ namespace FF14MovieRecorder2.Forms
             rect.X = this.menuPadding.Left;
             rect.Y = this.menuPadding.Top;
             rect.Width = this.MenuWidth;
-            rect.Height = this.panel.Bottom - this.menuPadding.Bottom;
+            rect.Height = this.panel.Height - this.menuPadding.Bottom;
 
             for (int i = 0; i < this.tabCtrl.TabCount; i++)
             {

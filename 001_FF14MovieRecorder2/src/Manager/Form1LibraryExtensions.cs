@@ -136,7 +136,7 @@ namespace FF14MovieRecorder2.Manager {
 						// This accepts a line only when its damage, taken from "NNNダメージ" or else
 						// "NNN(...)ダメージ", is at or above the configured border; lines without a
 						// number are dropped.
-						if (40 == itemLog.LogType0 || 41 == itemLog.LogType1 || 48 == itemLog.LogType0 || 49 == itemLog.LogType1) {
+						if (40 == itemLog.LogType0 || 41 == itemLog.LogType0 || 48 == itemLog.LogType0 || 49 == itemLog.LogType0) {
 							string damageText = "";
 							var match = reTextLine.Match(itemLog.Message);
 							if (match.Success) {
@@ -208,7 +208,7 @@ namespace FF14MovieRecorder2.Manager {
 				}
 
 				if (!isValid && idDic.ContainsKey(209)) {
-					if (48 == itemLog.LogType1 || 165 == itemLog.LogType1) {
+					if (48 == itemLog.LogType1 || 176 == itemLog.LogType1) {
 						isValid = true;
 					}
 				}
@@ -261,9 +261,9 @@ namespace FF14MovieRecorder2.Manager {
 			LogFilterData retData = null;
 			
 			// Format is name, comma-separated IDs, then optional keywords, all separated by tabs.
-			// Empty fields are removed, so a missing ID field shifts the first keyword into the ID
-			// position. Fewer than two fields returns null.
-			var tokens = text.Split(new string[]{"\t"}, StringSplitOptions.RemoveEmptyEntries);
+			// Empty fields are kept, so an empty ID field reads back as no IDs. Fewer than two
+			// fields returns null.
+			var tokens = text.Split(new string[]{"\t"}, StringSplitOptions.None);
 			
 			if (tokens.Length >= 2) {
 				retData = new LogFilterData();
