@@ -104,6 +104,17 @@ public class UpdaterTests : IDisposable
         return Process.Start(new ProcessStartInfo("mono", "\"" + typeof(MainForm).Assembly.Location + "\" " + args) { WorkingDirectory = dir, UseShellExecute = false });
     }
 
+    // Runs the updater until it shows a message, closes the message, and waits for the exit.
+    void RunToAMessage(string args)
+    {
+        using (var press = Desktop.Click("OK"))
+        {
+            var updater = StartUpdater(args);
+            Assert.True(press.WaitForExit(30000), "no message");
+            Assert.True(updater.WaitForExit(10000));
+        }
+    }
+
     bool Restarted()
     {
         return SpinWait.SpinUntil(() => File.Exists(Here("restarted")), 5000);
@@ -125,12 +136,7 @@ public class UpdaterTests : IDisposable
     [Fact]
     public void AMissingVersionFileIsToldThenTheUpdaterExits()
     {
-        using (var press = Desktop.Click("OK"))
-        {
-            var updater = StartUpdater("FF14MovieRecorder2 missing.txt");
-            Assert.True(press.WaitForExit(30000), "no message");
-            Assert.True(updater.WaitForExit(10000));
-        }
+        RunToAMessage("FF14MovieRecorder2 missing.txt");
         Assert.False(Directory.Exists(Here("tmp")));
     }
 
@@ -139,20 +145,16 @@ public class UpdaterTests : IDisposable
     {
         string version = Publish(true, ("changed.txt", "update", "new"), ("other.txt", "add", "other"));
         File.WriteAllText(version, File.ReadAllText(version).Replace(Md5("other"), Md5("broken")));
-        var outside = ("../outside.txt", "add", "outside");
-        foreach (var publish in new Action[] { () => { }, () => Publish(true, ("changed.txt", "update", "new"), outside) })
-        {
-            publish();
-            using (var press = Desktop.Click("OK"))
-            {
-                var updater = StartUpdater("FF14MovieRecorder2 version.txt");
-                Assert.True(press.WaitForExit(30000), "no message");
-                Assert.True(updater.WaitForExit(10000));
-            }
-            Assert.Equal("old", File.ReadAllText(Here("changed.txt")));
-            Assert.False(File.Exists(Here("other.txt")));
-            Assert.False(Restarted());
-        }
+        RunToAMessage("FF14MovieRecorder2 version.txt");
+        Assert.Equal("old", File.ReadAllText(Here("changed.txt")));
+        Assert.False(File.Exists(Here("other.txt")));
+        Assert.False(Restarted());
+
+        Publish(true, ("changed.txt", "update", "new"), ("../outside.txt", "add", "outside"));
+        RunToAMessage("FF14MovieRecorder2 version.txt");
+        Assert.Equal("old", File.ReadAllText(Here("changed.txt")));
+        Assert.False(File.Exists(Here("other.txt")));
+        Assert.False(Restarted());
     }
 
     [Fact]
