@@ -124,7 +124,6 @@ public class UpdaterTests : IDisposable
     public void UpdateAppliesChangedAndMissingFilesThenRestartsTheRecorder()
     {
         File.WriteAllText(Here("kept.txt"), "mine");
-        Directory.CreateDirectory(Here("sub"));
         Publish(true, ("changed.txt", "update", "new"), ("kept.txt", "add", "theirs"), ("sub/added.txt", "add", "added"));
         Assert.True(StartUpdater("FF14MovieRecorder2 version.txt").WaitForExit(60000));
         Assert.Equal("new", File.ReadAllText(Here("changed.txt")));

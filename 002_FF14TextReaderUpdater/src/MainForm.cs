@@ -148,6 +148,7 @@ namespace FF14TextReaderUpdater
                     string tmpFilePath = Path.Combine(extractDir, ufi.FilePath);
                     string toFilePath = ufi.FilePath;
 
+                    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(toFilePath)));
                     File.Copy(tmpFilePath, toFilePath, true);
                 }
             }
@@ -236,7 +237,7 @@ namespace FF14TextReaderUpdater
             System.Security.Cryptography.MD5CryptoServiceProvider md5 =
                 new System.Security.Cryptography.MD5CryptoServiceProvider();
             string checkCode = "";
-            using (FileStream fs = new FileStream(filePath, System.IO.FileMode.Open))
+            using (FileStream fs = new FileStream(filePath, System.IO.FileMode.Open, System.IO.FileAccess.Read))
             {
                 byte[] hash = md5.ComputeHash(fs);
                 checkCode = BitConverter.ToString(hash).ToLower().Replace("-", "");
@@ -290,28 +291,29 @@ namespace FF14TextReaderUpdater
                     // Proxy
                     hwr.Proxy = WebRequest.GetSystemWebProxy();
 
-                    WebResponse wr = hwr.GetResponse();
-                    Stream st = wr.GetResponseStream();
-
-                    int allSize = (int)wr.ContentLength;
-                    int total = 0;
-                    const int fss = 1024;
-                    byte[] buffer = new byte[fss];
-                    int size = 0;
-
-                    while (true)
+                    using (WebResponse wr = hwr.GetResponse())
+                    using (Stream st = wr.GetResponseStream())
                     {
-                        size = st.Read(buffer, 0, fss);
-                        total += size;
-                        if (0 >= size)
+                        int allSize = (int)wr.ContentLength;
+                        int total = 0;
+                        const int fss = 1024;
+                        byte[] buffer = new byte[fss];
+                        int size = 0;
+
+                        while (true)
                         {
-                            break;
+                            size = st.Read(buffer, 0, fss);
+                            total += size;
+                            if (0 >= size)
+                            {
+                                break;
+                            }
+
+                            fs.Write(buffer, 0, size);
                         }
 
-                        fs.Write(buffer, 0, size);
+                        st.Close();
                     }
-
-                    st.Close();
                     fs.Flush();									// 書き込みの終了
                 }
             }

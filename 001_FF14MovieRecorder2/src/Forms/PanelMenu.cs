@@ -157,7 +157,7 @@ namespace FF14MovieRecorder2.Forms
                 fillBrush.Dispose();
 
                 string tabText = this.tabCtrl.TabPages[i].Text;
-                StringFormat sf = new StringFormat { Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center };
+                using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center })
                 {
                     // The text box is inset 4 px on each side of the item; with MenuWidth 50 the
                     // text gets 42 px.
