@@ -211,7 +211,7 @@ public class RecorderTests
         var hotKey = new HotKeyData("1,0,1,65");
         Assert.Equal("1,0,1,65", hotKey.GetHotKeyString());
         Assert.Equal("Ctrl + Alt + A", hotKey.GetHotKeyViewString());
-        // 999 is outside VaildKeyMap: the modifiers change, the key stays.
+        // 999 is outside ValidKeyMap: the modifiers change, the key stays.
         hotKey.ApplyHotKeyString("0,1,0,999");
         Assert.Equal("0,1,0,65", hotKey.GetHotKeyString());
         Assert.Equal("PageDown", new HotKeyData("0,0,0,34").GetHotKeyViewString());

@@ -85,7 +85,7 @@ namespace FF14MovieRecorder2.Data
         /// Only keys listed here are accepted as hotkey keys. The text is the label for each key,
         /// e.g. Next shows as PageDown.
         /// </summary>
-        public static Dictionary<System.Windows.Forms.Keys, string> VaildKeyMap =
+        public static Dictionary<System.Windows.Forms.Keys, string> ValidKeyMap =
             new Dictionary<System.Windows.Forms.Keys, string>()
             {
                 {System.Windows.Forms.Keys.A, "A" },
@@ -207,7 +207,7 @@ namespace FF14MovieRecorder2.Data
                     try
                     {
                         var key = (System.Windows.Forms.Keys)kc;
-                        if (VaildKeyMap.ContainsKey(key))
+                        if (ValidKeyMap.ContainsKey(key))
                         {
                             this.KeyCode = kc;
                         }
@@ -249,7 +249,7 @@ namespace FF14MovieRecorder2.Data
             // KeyCode 0 means no key assigned, so it adds no key text.
             if (0 != this.KeyCode)
             {
-                l1.Add(VaildKeyMap[(System.Windows.Forms.Keys)this.KeyCode]);
+                l1.Add(ValidKeyMap[(System.Windows.Forms.Keys)this.KeyCode]);
             }
             return String.Join(" + ", l1.ToArray());
         }

@@ -404,7 +404,7 @@ namespace FF14MovieRecorder2.Manager {
 			
 			vc = new OpenCvSharp.VideoCapture(movieFilePath);
 
-			createThread = new System.Threading.Thread(RunCreateThumnail);
+			createThread = new System.Threading.Thread(RunCreateThumbnail);
 			createThread.Start();
 		}
 		
@@ -412,7 +412,7 @@ namespace FF14MovieRecorder2.Manager {
 		/// The loop ends as soon as the queue is empty, so the thread exits by itself once every
 		/// queued thumbnail has been created.
 		/// </summary>
-		private void RunCreateThumnail() {
+		private void RunCreateThumbnail() {
 			while (true) {
 				if (this.isStopCreateThread) {
 					break;
