@@ -294,8 +294,6 @@ namespace FF14TextReaderUpdater
                     using (WebResponse wr = hwr.GetResponse())
                     using (Stream st = wr.GetResponseStream())
                     {
-                        int allSize = (int)wr.ContentLength;
-                        int total = 0;
                         const int fss = 1024;
                         byte[] buffer = new byte[fss];
                         int size = 0;
@@ -303,7 +301,6 @@ namespace FF14TextReaderUpdater
                         while (true)
                         {
                             size = st.Read(buffer, 0, fss);
-                            total += size;
                             if (0 >= size)
                             {
                                 break;

@@ -510,7 +510,6 @@ namespace FF14MovieRecorder2.Manager {
 
 			using (var vc = new OpenCvSharp.VideoCapture(filePath)) {
 				double fps = vc.Fps;
-				double interval = 1.0 / fps;
 
 				double frameCount = vc.FrameCount;
 				// Duration comes from frame count over fps; if the reported fps is zero, the
